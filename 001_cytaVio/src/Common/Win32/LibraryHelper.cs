@@ -6,6 +6,7 @@ using System.Reflection;
 using cytaVio.Common.Collections;
 using cytaVio.Common.Misc;
 using cytaVio.Logging;
+using Environment = System.Environment;
 
 namespace cytaVio.Common.Win32 {
     /// <summary>

@@ -6,6 +6,7 @@ namespace cytaVio.Licensing.Internal
 
     using cytaVio.Licensing.Internal.Fallback;
     using cytaVio.Logging;
+    using Environment = System.Environment;
 
     /// <summary>
     /// Utility methods for working with license data files.  License data files include:

@@ -8,6 +8,7 @@ namespace cytaVio.Licensing.Internal
 
 	using cytaVio.Common.Win32;
 	using cytaVio.Logging;
+	using Environment = System.Environment;
 
     /// <summary>
     /// Utility class for computing the extra activation data string to include in TurboActivate-native

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using cytaVio.Licensing.Internal.LimeLm.TurboActivate;
 using cytaVio.Logging;
+using Environment = System.Environment;
 
 namespace cytaVio.Licensing.Internal
 {
@@ -73,13 +74,13 @@ namespace cytaVio.Licensing.Internal
         /// contacts the licensing server instead of waiting out the check interval. Non-licensing
         /// exceptions are wrapped.
         /// </summary>
-        public static LicenseVerificationResult VerifyLicense(TurboActivateWrapper turboActivate, cytaVio.Licensing.Internal.Fallback.FallbackLicensingSystem fallbackLicensingSystem, ILicensingStateStorage stateStorage, string applicationProductId, string applicationVersion, bool forceLicenseServerConnection = false, bool shouldSkipLicenseFeatureVerification = false)
+        public static LicenseVerificationResult VerifyLicense(TurboActivateWrapper turboActivate, cytaVio.Licensing.Internal.Fallback.FallbackLicensingSystem fallbackLicensingSystem, ILicensingStateStorage stateStorage, string applicationProductId, string applicationVersion, bool checkForUpdates = false, bool shouldSkipLicenseFeatureVerification = false)
         {
             LicenseVerificationResult result = null;
 
             try
             {
-                result = VerifyLicenseInternal(turboActivate, fallbackLicensingSystem, stateStorage, applicationProductId, applicationVersion, forceLicenseServerConnection, shouldSkipLicenseFeatureVerification);
+                result = VerifyLicenseInternal(turboActivate, fallbackLicensingSystem, stateStorage, applicationProductId, applicationVersion, checkForUpdates, shouldSkipLicenseFeatureVerification);
             }
             catch (Exception exception)
             {

@@ -228,9 +228,7 @@ namespace cytaVio.Licensing.Internal
 			}
 			else if (exception is TrialExtUsedException)
 			{
-				// A used trial extension is reported with the same type as an expired extension,
-				// so callers cannot tell these two apart by type and must read the message.
-				return new LicensingTrialExtensionExpiredException(
+				return new LicensingTrialExtensionAlreadyUsedException(
 					string.Format("Detected that licensing trial extension has already been used while {0}", whileString),
 					exception);
 			}
@@ -248,9 +246,7 @@ namespace cytaVio.Licensing.Internal
 			}
 			else if (exception is TrialExpiredException)
 			{
-				// An expired trial is reported with the already-verified trial type, so callers
-				// catching that type also receive expired trials; only the message differs.
-				return new LicensingTrialAlreadyVerifiedException(
+				return new LicensingTrialExpiredException(
 					string.Format("Detected that current licensing trial has expired while {0}", whileString),
 					exception);
 			}

@@ -215,10 +215,9 @@ namespace cytaVio.Licensing.Internal
 
 				stopwatch.Stop();
 
-				// The key is masked here too; MaskLicenseKey receives null when no key is
-				// returned.
+				// The key is masked here too; a null result (no key stored) is logged as null.
 				Debug.Log(9, "Called TurboActivate.GetPKey() (result = \"{0}\")",
-				          LicenseKeyUtility.MaskLicenseKey(result));
+				          result == null ? null : LicenseKeyUtility.MaskLicenseKey(result));
 				Debug.LogVerbose("Elapsed time = {0}", stopwatch.ElapsedMilliseconds);
 
 				return result;

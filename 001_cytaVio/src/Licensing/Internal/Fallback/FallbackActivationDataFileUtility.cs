@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Linq;
 using System.Threading;
 using cytaVio.Logging;
+using Environment = System.Environment;
 using System;
 
 using LitJson;
