@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using cytaVio.Logging;
+using cytaVio.Logging.Journals;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Environment = System.Environment;
+
+namespace cytaVio.Tests
+{
+    [Collection("Log")]
+    public class LoggingTests : IDisposable
+    {
+        private readonly string _directory = TestFiles.NewDirectory();
+        private readonly List<Journal> _journals = new List<Journal>();
+
+        public void Dispose()
+        {
+            Log.Options.Journal = null;
+            Log.Options.DetailLevels.Clear();
+            _journals.ForEach(journal => journal.Dispose());
+            Directory.Delete(_directory, true);
+        }
+
+        private T Journal<T>(T journal) where T : Journal
+        {
+            _journals.Add(journal);
+            return journal;
+        }
+
+        private string[] ReadLines(string pattern)
+        {
+            _journals.ForEach(journal => journal.Dispose());
+            var file = Directory.GetFiles(_directory, pattern).Single();
+            return File.ReadAllLines(file);
+        }
+
+        [Fact]
+        public void DebugLoggerWritesRecordsAtAndBelowItsLevelOnly()
+        {
+            Log.Options.Journal = Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt")));
+            Log.Options.DetailLevels[typeof(LoggingTests).FullName] = DebugLogger.LevelLog;
+            var debug = Log.Debug(typeof(LoggingTests));
+            var evaluated = false;
+
+            debug.Log("at {0}", "level");
+            debug.LogWarning("below");
+            debug.LogVerbose("above");
+            debug.LogVerbose(() => { evaluated = true; return "lazy"; });
+
+            var lines = ReadLines("Log-*.txt");
+            Assert.Equal(2, lines.Length);
+            Assert.EndsWith("[cytaVio.Tests.LoggingTests]\tat level", lines[0]);
+            Assert.Contains("Warn(2)", lines[1]);
+            Assert.False(evaluated);
+        }
+
+        [Fact]
+        public void OptionsFileRaisesAPrefixLevelAndItsChangesArePickedUp()
+        {
+            var optionsFile = Path.Combine(Environment.CurrentDirectory, LogOptions.OptionsFileName);
+            Log.Options.Journal = Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt")));
+            var debug = Log.Debug(typeof(LoggingTests));
+            try
+            {
+                File.WriteAllText(optionsFile, "{ \"DetailLevels\": { \"cytaVio.Tests\": 9 } }");
+                Assert.True(WaitFor(() => Log.Options.GetFineDetailLevel(typeof(LoggingTests).FullName) == 9));
+                debug.LogVerbose("kept");
+
+                File.WriteAllText(optionsFile, "{ \"DetailLevels\": { \"cytaVio.Tests\": 1 } }");
+                Assert.True(WaitFor(() => Log.Options.GetFineDetailLevel(typeof(LoggingTests).FullName) == 1));
+                debug.LogVerbose("dropped");
+            }
+            finally
+            {
+                File.Delete(optionsFile);
+            }
+
+            var records = ReadLines("Log-*.txt").Where(line => line.Contains("[cytaVio.Tests.LoggingTests]")).ToList();
+            Assert.Single(records);
+            Assert.EndsWith("kept", records[0]);
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        [Fact]
+        public void AnalyticsJournalWritesAnEventAsOneJsonLine()
+        {
+            Log.Options.Journal = Journal(new AnalyticsJournal(Path.Combine(_directory, "Analytics-{#}.txt")));
+            Log.Options.DetailLevels["Analytics"] = AnalyticsLogger.LevelAnalytics;
+
+            Log.Debug(typeof(LoggingTests)).LogError("not an event");
+            Log.Analytics("Licensing.Checked").LogEvent(new Dictionary<string, object> { { "Result", "Refused" } });
+
+            var line = ReadLines("Analytics-*.txt").Single();
+            var json = JObject.Parse(line);
+            Assert.Equal("Analytics.Licensing.Checked", (string) json["_Type"]);
+            Assert.Matches("\"_Timestamp\":\"\\d{4}-\\d\\d-\\d\\dT\\d\\d:\\d\\d:\\d\\d\\.\\d{3}Z\"", line);
+            Assert.Equal("Refused", (string) json["Result"]);
+        }
+
+        [Fact]
+        public void MultiJournalWritesARecordToEachJournal()
+        {
+            Log.Options.Journal = new MultiJournal(
+                Journal(new FileSystemJournal(Path.Combine(_directory, "First-{#}.txt"))),
+                Journal(new FileSystemJournal(Path.Combine(_directory, "Second-{#}.txt"))));
+            Log.Options.DetailLevels[typeof(LoggingTests).FullName] = DebugLogger.LevelError;
+
+            Log.Debug(typeof(LoggingTests)).LogError(new { Code = 42 });
+
+            Assert.EndsWith("{\"Code\":42}", ReadLines("First-*.txt").Single());
+            Assert.EndsWith("{\"Code\":42}", ReadLines("Second-*.txt").Single());
+        }
+
+        [Fact]
+        public void LoggerWritesUserLinesToTheConsoleAndForwardsThemToTheDebugLog()
+        {
+            Log.Options.Journal = Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt")));
+            Log.Options.DetailLevels[typeof(LoggingTests).FullName] = DebugLogger.LevelLogVerbose;
+            var logger = new Logger(Log.Debug(typeof(LoggingTests)));
+            var output = new StringWriter();
+            var error = new StringWriter();
+            var (originalOutput, originalError) = (Console.Out, Console.Error);
+            Console.SetOut(output);
+            Console.SetError(error);
+            try
+            {
+                logger.LogInfo("Checking {0}...", "license");
+                logger.LogVerbose("Only in the debug log.");
+                logger.LogWarning("No stored license key found.");
+                logger.LogException(new InvalidOperationException("Key refused."), "Failed while {0}.", "activating");
+            }
+            finally
+            {
+                Console.SetOut(originalOutput);
+                Console.SetError(originalError);
+            }
+
+            Assert.Equal("Checking license..." + Environment.NewLine, output.ToString());
+            var errorLines = error.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2, errorLines.Length);
+            Assert.Contains("No stored license key found.", errorLines[0]);
+            Assert.StartsWith("ERROR: Failed while activating.", errorLines[1]);
+            Assert.EndsWith("Key refused.", errorLines[1]);
+            var debugLog = ReadLines("Log-*.txt");
+            Assert.Contains(debugLog, line => line.EndsWith("Only in the debug log."));
+            Assert.Contains(debugLog, line => line.Contains("Exception(1)") && line.Contains("Key refused."));
+        }
+    }
+}
