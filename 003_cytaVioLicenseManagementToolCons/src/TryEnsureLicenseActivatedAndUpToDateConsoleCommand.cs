@@ -16,6 +16,7 @@ using cytaVio.Licensing.Internal.Fallback;
 using cytaVio.Logging;
 using cytaVio.LicenseManagementTool.Utilities;
 using Newtonsoft.Json;
+using Environment = System.Environment;
 
 namespace cytaVio.LicenseManagementTool.ConsoleCommands
 {
@@ -122,7 +123,7 @@ namespace cytaVio.LicenseManagementTool.ConsoleCommands
                     this.HandleNotActivatedLicenseActivationState(licenseManager);
                 break;
 
-                case LicenseManager.InternalLicenseActivationState.ActivatedLimeLm:
+                case LicenseManager.InternalLicenseActivationState.ActivatedTurboActivate:
                     this.HandleActivatedLimeLmLicenseActivationState(licenseManager);
                 break;
 
@@ -778,7 +779,7 @@ namespace cytaVio.LicenseManagementTool.ConsoleCommands
                     = licenseManager.QueryInternalLicenseInfoAsync().Result;
 
                 if (internalLicenseInfo.LicenseActivationState
-                    != LicenseManager.InternalLicenseActivationState.ActivatedLimeLm)
+                    != LicenseManager.InternalLicenseActivationState.ActivatedTurboActivate)
                 {
                     Debug.LogWarning(
                         "Trying to check if LimeLM extra activation data contains cytaVio"

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using cytaVio.Licensing.Internal;
+using cytaVio.Licensing.Internal.Fallback;
 using Xunit;
 
 namespace cytaVio.Tests
@@ -19,6 +22,54 @@ namespace cytaVio.Tests
             var directory = Path.Combine(Path.GetTempPath(), "cytaVio.Tests." + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
             return directory;
+        }
+    }
+
+    /// <summary>
+    /// The licence files of one product version GUID under the common application data folder, removed again
+    /// (with the folders that did not exist before) when disposed.
+    /// </summary>
+    internal sealed class LicenceFiles : IDisposable
+    {
+        public readonly string ProductVersionGuid = Guid.NewGuid().ToString();
+        private readonly string[] _paths;
+        private readonly bool[] _folderExisted;
+
+        public LicenceFiles()
+        {
+            _paths = new[]
+            {
+                LicenseDataFileUtility.GetLicenseKeyStorageFilePath(ProductVersionGuid),
+                LicenseDataFileUtility.GetLicenseActivationStorageFilePath(ProductVersionGuid),
+                FallbackActivationDataFileUtility.GetFallbackActivationDataFilePath(ProductVersionGuid),
+            };
+            _folderExisted = _paths.Select(path => Directory.Exists(Path.GetDirectoryName(path))).ToArray();
+        }
+
+        public string KeyStorageFile { get { return _paths[0]; } }
+        public string ActivationStorageFile { get { return _paths[1]; } }
+        public string FallbackActivationDataFile { get { return _paths[2]; } }
+
+        public void Write(string path, string contents)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, contents);
+        }
+
+        public void Dispose()
+        {
+            for (var i = 0; i < _paths.Length; i++)
+            {
+                var folder = Path.GetDirectoryName(_paths[i]);
+                if (!_folderExisted[i] && Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+                else if (File.Exists(_paths[i]))
+                {
+                    File.Delete(_paths[i]);
+                }
+            }
         }
     }
 }

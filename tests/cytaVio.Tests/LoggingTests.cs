@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using cytaVio.Logging;
 using cytaVio.Logging.Journals;
@@ -156,6 +157,41 @@ namespace cytaVio.Tests
             var debugLog = ReadLines("Log-*.txt");
             Assert.Contains(debugLog, line => line.EndsWith("Only in the debug log."));
             Assert.Contains(debugLog, line => line.Contains("Exception(1)") && line.Contains("Key refused."));
+        }
+
+        [DllImport("libc")]
+        private static extern int dup(int fd);
+
+        [DllImport("libc")]
+        private static extern int dup2(int fd, int newFd);
+
+        [DllImport("libc")]
+        private static extern int open(string path, int flags, int mode);
+
+        [DllImport("libc")]
+        private static extern int close(int fd);
+
+        [Fact]
+        public void OSDebugJournalSendsARecordToTheOSDebugOutput()
+        {
+            Log.Options.Journal = new OSDebugJournal("[test] ");
+            Log.Options.DetailLevels[typeof(LoggingTests).FullName] = DebugLogger.LevelLog;
+            var errorFile = Path.Combine(_directory, "stderr.txt");
+            var savedError = dup(2);
+            var file = open(errorFile, 577 /* O_WRONLY | O_CREAT | O_TRUNC */, 420);
+            dup2(file, 2);
+            try
+            {
+                Log.Debug(typeof(LoggingTests)).Log("to the debugger");
+            }
+            finally
+            {
+                dup2(savedError, 2);
+                close(file);
+                close(savedError);
+            }
+
+            Assert.Matches(@"^\[test\] \{\d+\}\tDebug\(3\)\s+\t\[cytaVio.Tests.LoggingTests\]\tto the debugger", File.ReadAllText(errorFile));
         }
     }
 }
