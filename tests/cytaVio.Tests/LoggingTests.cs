@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -111,17 +112,49 @@ namespace cytaVio.Tests
         }
 
         [Fact]
-        public void MultiJournalWritesARecordToEachJournal()
+        public void MultiJournalWritesARecordToTheFileTheConsoleAndTheVisualStudioOutput()
         {
             Log.Options.Journal = new MultiJournal(
-                Journal(new FileSystemJournal(Path.Combine(_directory, "First-{#}.txt"))),
-                Journal(new FileSystemJournal(Path.Combine(_directory, "Second-{#}.txt"))));
+                Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt"))),
+                new ConsoleJournal(),
+                new VisualStudioOutputWindowJournal());
             Log.Options.DetailLevels[typeof(LoggingTests).FullName] = DebugLogger.LevelError;
+            var error = new StringWriter();
+            var trace = new StringWriter();
+            var traceListener = new TextWriterTraceListener(trace);
+            var originalError = Console.Error;
+            Console.SetError(error);
+            Trace.Listeners.Add(traceListener);
+            try
+            {
+                Log.Debug(typeof(LoggingTests)).LogError(new { Code = 42 });
+            }
+            finally
+            {
+                Trace.Listeners.Remove(traceListener);
+                Console.SetError(originalError);
+            }
 
-            Log.Debug(typeof(LoggingTests)).LogError(new { Code = 42 });
+            traceListener.Flush();
+            Assert.EndsWith("{\"Code\":42}", ReadLines("Log-*.txt").Single());
+            foreach (var line in new[] { error.ToString(), trace.ToString() })
+            {
+                Assert.StartsWith(ConsoleJournal.MagicPrefix.ToString(), line);
+                Assert.Contains("Error(1)", line);
+                Assert.Contains("[cytaVio.Tests.LoggingTests]\t{\"Code\":42}\r\n", line);
+            }
+        }
 
-            Assert.EndsWith("{\"Code\":42}", ReadLines("First-*.txt").Single());
-            Assert.EndsWith("{\"Code\":42}", ReadLines("Second-*.txt").Single());
+        [Fact]
+        public void EnvironmentLoggingWritesTheEnvironmentOrItsOwnErrorReport()
+        {
+            Log.Options.Journal = Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt")));
+
+            Log.Debug(typeof(LoggingTests)).LogEnvironment();
+
+            var record = ReadLines("Log-*.txt").Single();
+            Assert.Contains("Environment(0)", record);
+            Assert.Contains("\"Message\":\"Error while gathering environment information.\"", record);
         }
 
         [Fact]
