@@ -172,6 +172,7 @@ namespace cytaVio.Tests
             Exception error;
 
             Call<string>(licenseManager.QueryStoredLicenseKey, out error);
+            licenseManager.Dispose();
 
             var journal = JournalText();
             Assert.Contains("System information that may affect licensing (before querying stored license key)", journal);

@@ -45,6 +45,20 @@ namespace cytaVio.Tests
             Assert.Null(reread.GetIntState("missing"));
         }
 
+        [Fact]
+        public void StateStorageReadsAValueOfAnotherKindAsNull()
+        {
+            var filePath = Path.Combine(_directory, "LicensingState.json");
+            File.WriteAllText(filePath, "{ \"number\": 3, \"text\": \"not a date\" }");
+            var storage = new JsonFileLicensingStateStorage(filePath);
+
+            Assert.Null(storage.GetBoolState("number"));
+            Assert.Null(storage.GetStringState("number"));
+            Assert.Null(storage.GetIntState("text"));
+            Assert.Null(storage.GetDateTimeState("text"));
+            Assert.Null(storage.GetDateTimeState("number"));
+        }
+
         private FallbackLicensingSystem FallbackLicensingSystem()
         {
             var turboActivate = new TurboActivate(_licenceFiles.ProductVersionGuid, Path.Combine(_directory, "TurboActivate.dat"));

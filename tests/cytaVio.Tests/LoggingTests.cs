@@ -79,6 +79,7 @@ namespace cytaVio.Tests
             finally
             {
                 File.Delete(optionsFile);
+                Assert.True(WaitFor(() => Log.Options.OptionsFileStatus == OptionsFileStatus.Absent));
             }
 
             var records = ReadLines("Log-*.txt").Where(line => line.Contains("[cytaVio.Tests.LoggingTests]")).ToList();
@@ -225,6 +226,37 @@ namespace cytaVio.Tests
             }
 
             Assert.Matches(@"^\[test\] \{\d+\}\tDebug\(3\)\s+\t\[cytaVio.Tests.LoggingTests\]\tto the debugger", File.ReadAllText(errorFile));
+        }
+
+        private class ThrowingJournal : Journal
+        {
+            public override void Write(string logId, int detailLevel, string recordType, string threadId, cytaVio.Logging.Util.LazyValue<object> data)
+            {
+                throw new IOException("disk full");
+            }
+        }
+
+        [Fact]
+        public void LoggingNeverBreaksTheCallerAndWritesOnlyWhatPasses()
+        {
+            Log.Options.DetailLevels[typeof(LoggingTests).FullName] = DebugLogger.LevelLog;
+            var debug = Log.Debug(typeof(LoggingTests));
+
+            Log.Options.Journal = new ThrowingJournal();
+            debug.Log("lost");
+
+            Log.Options.Journal = Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt")));
+            debug.Log("{0} kept as it is", (object[]) null);
+            debug.Log("{0} and {1", 1, 2);
+            debug.Expect(() => true, () => "expectation held");
+            debug.Expect(() => false, () => "expectation failed");
+
+            var lines = ReadLines("Log-*.txt");
+            Assert.Equal(3, lines.Length);
+            Assert.EndsWith("\t{0} kept as it is", lines[0]);
+            Assert.Contains("FormatException", lines[1]);
+            Assert.Contains("Expect(2)", lines[2]);
+            Assert.EndsWith("\texpectation failed", lines[2]);
         }
     }
 }

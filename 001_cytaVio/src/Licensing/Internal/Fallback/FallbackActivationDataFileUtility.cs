@@ -299,12 +299,12 @@ namespace cytaVio.Licensing.Internal.Fallback
                 try
                 {
 
-                    bool directoryCreated = false;
+                    bool didDirectoryAlreadyExist = false;
                     WindowsFileSystemUtility.CreateDirectoryWithEveryoneFullControlPermissions(
                         fallbackActivationDataDirectoryPath,
-                        out directoryCreated);
+                        out didDirectoryAlreadyExist);
 
-                    if (directoryCreated)
+                    if (!didDirectoryAlreadyExist)
                     {
                         // NOTE:  If we just created the directory, make sure that
                         // it has "everyone" full-control permissions:
