@@ -17,6 +17,27 @@ namespace cytaVio.Tests
 
     internal static class TestFiles
     {
+        /// <summary>
+        /// Runs the action with the console's output and error streams captured.
+        /// </summary>
+        public static T CaptureConsole<T>(Func<T> action, out string output, out string error)
+        {
+            var (outputWriter, errorWriter) = (new StringWriter(), new StringWriter());
+            var (originalOutput, originalError) = (Console.Out, Console.Error);
+            Console.SetOut(outputWriter);
+            Console.SetError(errorWriter);
+            try
+            {
+                return action();
+            }
+            finally
+            {
+                Console.SetOut(originalOutput);
+                Console.SetError(originalError);
+                (output, error) = (outputWriter.ToString(), errorWriter.ToString());
+            }
+        }
+
         public static string NewDirectory()
         {
             var directory = Path.Combine(Path.GetTempPath(), "cytaVio.Tests." + Guid.NewGuid().ToString("N"));

@@ -164,26 +164,18 @@ namespace cytaVio.Tests
             Log.Options.Journal = Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt")));
             Log.Options.DetailLevels[typeof(LoggingTests).FullName] = DebugLogger.LevelLogVerbose;
             var logger = new Logger(Log.Debug(typeof(LoggingTests)));
-            var output = new StringWriter();
-            var error = new StringWriter();
-            var (originalOutput, originalError) = (Console.Out, Console.Error);
-            Console.SetOut(output);
-            Console.SetError(error);
-            try
+            string output, error;
+            TestFiles.CaptureConsole(() =>
             {
                 logger.LogInfo("Checking {0}...", "license");
                 logger.LogVerbose("Only in the debug log.");
                 logger.LogWarning("No stored license key found.");
                 logger.LogException(new InvalidOperationException("Key refused."), "Failed while {0}.", "activating");
-            }
-            finally
-            {
-                Console.SetOut(originalOutput);
-                Console.SetError(originalError);
-            }
+                return 0;
+            }, out output, out error);
 
-            Assert.Equal("Checking license..." + Environment.NewLine, output.ToString());
-            var errorLines = error.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal("Checking license..." + Environment.NewLine, output);
+            var errorLines = error.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(2, errorLines.Length);
             Assert.Contains("No stored license key found.", errorLines[0]);
             Assert.StartsWith("ERROR: Failed while activating.", errorLines[1]);

@@ -39,22 +39,7 @@ namespace cytaVio.Tests
 
         private int Run(params string[] arguments)
         {
-            var output = new StringWriter();
-            var error = new StringWriter();
-            var (originalOutput, originalError) = (Console.Out, Console.Error);
-            Console.SetOut(output);
-            Console.SetError(error);
-            try
-            {
-                return Program.Main(arguments);
-            }
-            finally
-            {
-                Console.SetOut(originalOutput);
-                Console.SetError(originalError);
-                _output = output.ToString();
-                _error = error.ToString();
-            }
+            return TestFiles.CaptureConsole(() => Program.Main(arguments), out _output, out _error);
         }
 
         private int RunCommand(params string[] options)
