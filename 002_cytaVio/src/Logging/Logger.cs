@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 
 namespace cytaVio.Logging
 {
@@ -19,23 +18,17 @@ namespace cytaVio.Logging
 
         public void LogInfo(string format, params object[] arguments)
         {
-            var message = Format(format, arguments);
-            Console.Out.WriteLine(message);
-            _debug.Log(message);
+            WriteInfo("", format, arguments);
         }
 
         public void LogNotice(string format, params object[] arguments)
         {
-            var message = Format(format, arguments);
-            Console.Out.WriteLine("NOTICE: " + message);
-            _debug.Log(message);
+            WriteInfo("NOTICE: ", format, arguments);
         }
 
         public void LogSuccess(string format, params object[] arguments)
         {
-            var message = Format(format, arguments);
-            Console.Out.WriteLine("SUCCESS: " + message);
-            _debug.Log(message);
+            WriteInfo("SUCCESS: ", format, arguments);
         }
 
         public void LogWarning(string format, params object[] arguments)
@@ -56,6 +49,13 @@ namespace cytaVio.Logging
             Console.Error.WriteLine("ERROR: {0}  {1}", message, exception.Message);
             _debug.LogError(message);
             _debug.LogException(exception);
+        }
+
+        private void WriteInfo(string prefix, string format, object[] arguments)
+        {
+            var message = Format(format, arguments);
+            Console.Out.WriteLine(prefix + message);
+            _debug.Log(message);
         }
 
         private static string Format(string format, object[] arguments)
