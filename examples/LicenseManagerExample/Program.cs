@@ -36,9 +36,11 @@ namespace LicenseManagerExample
             using (licenseManager)
             {
                 Wait<ILicenseVerificationResult>("VerifyLicense", licenseManager.VerifyLicense);
+                Wait<string>("QueryStoredLicenseKey", licenseManager.QueryStoredLicenseKey);
                 Wait<string>("QueryActivatedLicenseKey", licenseManager.QueryActivatedLicenseKey);
                 Wait<DateTime?>("QueryLicenseExpirationDateTime", licenseManager.QueryLicenseExpirationDateTime);
                 Wait<IList<string>>("QueryLicenseValidFeatureIds", licenseManager.QueryLicenseValidFeatureIds);
+                Wait<ILicenseVerificationResult>("CheckForLicenseUpdates", licenseManager.CheckForLicenseUpdates);
                 Wait<ILicenseVerificationResult>("ActivateLicense",
                     callback => licenseManager.ActivateLicense(args.Length > 1 ? args[1] : "", callback));
                 Wait<object>("DeactivateLicense", callback => licenseManager.DeactivateLicense(e => callback(e, "done")));
