@@ -24,14 +24,10 @@ namespace cytaVio.LicenseManagementTool.Utilities
             string applicationVersion, string limeLmProductVersionGuid, string turboActivateDatFilePath,
             string cytaVioSystemSerialNumber, ILicensingStateStorage stateStorage)
         {
-            var completionSource = CreateCompletionSource<LicenseManagerTaskWrapper>();
-
-            LicenseManager.Create(applicationProductId, applicationVersion, limeLmProductVersionGuid,
-                turboActivateDatFilePath, cytaVioSystemSerialNumber, stateStorage,
-                (exception, licenseManager) => Complete(completionSource, exception,
-                    () => new LicenseManagerTaskWrapper(licenseManager)));
-
-            return completionSource.Task;
+            return RunAsync<LicenseManagerTaskWrapper>(completionCallback => LicenseManager.Create(
+                applicationProductId, applicationVersion, limeLmProductVersionGuid, turboActivateDatFilePath,
+                cytaVioSystemSerialNumber, stateStorage, (exception, licenseManager) => completionCallback(exception,
+                    (exception == null) ? new LicenseManagerTaskWrapper(licenseManager) : null)));
         }
 
         /// <summary>
@@ -39,10 +35,8 @@ namespace cytaVio.LicenseManagementTool.Utilities
         /// </summary>
         public Task<LicenseManager.InternalLicenseActivationState> QueryInternalLicenseActivationStateAsync()
         {
-            var completionSource = CreateCompletionSource<LicenseManager.InternalLicenseActivationState>();
-            _licenseManager.QueryInternalLicenseActivationState(
-                (exception, state) => Complete(completionSource, exception, () => state));
-            return completionSource.Task;
+            return RunAsync<LicenseManager.InternalLicenseActivationState>(
+                _licenseManager.QueryInternalLicenseActivationState);
         }
 
         /// <summary>
@@ -50,10 +44,7 @@ namespace cytaVio.LicenseManagementTool.Utilities
         /// </summary>
         public Task<LicenseManager.InternalLicenseInfo> QueryInternalLicenseInfoAsync()
         {
-            var completionSource = CreateCompletionSource<LicenseManager.InternalLicenseInfo>();
-            _licenseManager.QueryInternalLicenseInfo(
-                (exception, info) => Complete(completionSource, exception, () => info));
-            return completionSource.Task;
+            return RunAsync<LicenseManager.InternalLicenseInfo>(_licenseManager.QueryInternalLicenseInfo);
         }
 
         /// <summary>
@@ -61,10 +52,7 @@ namespace cytaVio.LicenseManagementTool.Utilities
         /// </summary>
         public Task<string> QueryStoredLicenseKeyAsync()
         {
-            var completionSource = CreateCompletionSource<string>();
-            _licenseManager.QueryStoredLicenseKey(
-                (exception, licenseKey) => Complete(completionSource, exception, () => licenseKey));
-            return completionSource.Task;
+            return RunAsync<string>(_licenseManager.QueryStoredLicenseKey);
         }
 
         /// <summary>
@@ -72,10 +60,8 @@ namespace cytaVio.LicenseManagementTool.Utilities
         /// </summary>
         public Task<ILicenseVerificationResult> ActivateLicenseAsync(string licenseKey)
         {
-            var completionSource = CreateCompletionSource<ILicenseVerificationResult>();
-            _licenseManager.ActivateLicense(licenseKey,
-                (exception, result) => Complete(completionSource, exception, () => result));
-            return completionSource.Task;
+            return RunAsync<ILicenseVerificationResult>(
+                completionCallback => _licenseManager.ActivateLicense(licenseKey, completionCallback));
         }
 
         /// <summary>
@@ -83,10 +69,8 @@ namespace cytaVio.LicenseManagementTool.Utilities
         /// </summary>
         public Task DeactivateLicenseAsync()
         {
-            var completionSource = CreateCompletionSource<object>();
-            _licenseManager.DeactivateLicense(
-                exception => Complete(completionSource, exception, () => null));
-            return completionSource.Task;
+            return RunAsync<object>(completionCallback =>
+                _licenseManager.DeactivateLicense(exception => completionCallback(exception, null)));
         }
 
         /// <summary>
@@ -94,10 +78,7 @@ namespace cytaVio.LicenseManagementTool.Utilities
         /// </summary>
         public Task<ILicenseVerificationResult> CheckForLicenseUpdatesAsync()
         {
-            var completionSource = CreateCompletionSource<ILicenseVerificationResult>();
-            _licenseManager.CheckForLicenseUpdates(
-                (exception, result) => Complete(completionSource, exception, () => result));
-            return completionSource.Task;
+            return RunAsync<ILicenseVerificationResult>(_licenseManager.CheckForLicenseUpdates);
         }
 
         /// <summary>
@@ -108,23 +89,26 @@ namespace cytaVio.LicenseManagementTool.Utilities
             _licenseManager.Dispose();
         }
 
-        // Continuations run off the licensing worker thread, which completes the tasks.
-        private static TaskCompletionSource<TResult> CreateCompletionSource<TResult>()
+        // Starts an operation with a completion callback that completes the returned task.  Continuations run off
+        // the licensing worker thread, which completes the tasks.
+        private static Task<TResult> RunAsync<TResult>(Action<Action<Exception, TResult>> start)
         {
-            return new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        }
+            var completionSource =
+                new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        private static void Complete<TResult>(TaskCompletionSource<TResult> completionSource, Exception exception,
-            Func<TResult> resultFunc)
-        {
-            if (exception != null)
+            start((exception, result) =>
             {
-                completionSource.TrySetException(exception);
-            }
-            else
-            {
-                completionSource.TrySetResult(resultFunc());
-            }
+                if (exception != null)
+                {
+                    completionSource.TrySetException(exception);
+                }
+                else
+                {
+                    completionSource.TrySetResult(result);
+                }
+            });
+
+            return completionSource.Task;
         }
     }
 }
