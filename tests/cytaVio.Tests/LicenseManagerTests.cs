@@ -85,6 +85,10 @@ namespace cytaVio.Tests
             Assert.Contains("Successfully loaded cytaVio Licensing native library DLL.", journal);
             Assert.Contains("Got null work func.  Exiting worker thread.", journal);
             Assert.DoesNotContain("Failed to free", journal);
+
+            var handle = LibraryHelper.LoadLibrary(new[] { "cytaVioLicensing.dll" }, new[] { LibraryHelper.KeywordAssembly }, true, false);
+            Assert.NotEqual(IntPtr.Zero, handle);
+            Windows.FreeLibrary(handle);
         }
 
         [Fact]

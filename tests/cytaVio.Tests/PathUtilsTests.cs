@@ -12,6 +12,7 @@ namespace cytaVio.Tests
             Assert.Equal("C:/a/b", PathUtils.NormalizePath("file:///C:/a/b", false, true));
             Assert.Equal(@"C:\a\c", PathUtils.NormalizePath(@" C:\a\\b\..\c ", true, false));
             Assert.Equal("../../x", PathUtils.NormalizePath("a/../../../x", false, false));
+            Assert.Equal("", PathUtils.NormalizePath("a/../b/..", false, false));
         }
     }
 }

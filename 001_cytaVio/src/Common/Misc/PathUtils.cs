@@ -89,8 +89,8 @@ namespace cytaVio.Common.Misc
                     op.Append('/');
                 }
                 // Each part was followed by a slash; the last one is dropped again unless the
-                // input itself ended with a slash.
-                if (!url.EndsWith("/"))
+                // input itself ended with a slash or no part is left.
+                if (!url.EndsWith("/") && newParts.Count > 0)
                     op.Length--;
                 url = op.ToString();
             }
@@ -154,9 +154,9 @@ namespace cytaVio.Common.Misc
 
             public bool HasFileName {
                 get {
-                    // Both the main name and the extension must be non-empty, so "README" or
-                    // ".gitignore" report no file name.
-                    return !string.IsNullOrEmpty(_fileNameMain) && !string.IsNullOrEmpty(_fileNameExtension);
+                    // Either the main name or the extension is enough, so "README" and
+                    // ".gitignore" both report a file name.
+                    return !string.IsNullOrEmpty(_fileNameMain) || !string.IsNullOrEmpty(_fileNameExtension);
                 }
             }
 
@@ -322,6 +322,9 @@ namespace cytaVio.Common.Misc
                         continue;
                     case ']':
                         sb.Append(@"\]");
+                        continue;
+                    case '^':
+                        sb.Append(@"\^");
                         continue;
                 }
                 // Match on specified letter only.

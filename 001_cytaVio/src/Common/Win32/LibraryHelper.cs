@@ -80,13 +80,13 @@ namespace cytaVio.Common.Win32 {
                                         )
                                         .UntrimEnd('\\');
 
-                    // CodeBase gives a URI-style location with forward slashes. It is switched to
+                    // CodeBase gives a URI-style location; its local path is switched to
                     // backslashes and given a trailing separator, like the other two folders, so
                     // "{Assembly}x64" expands to a usable path.
                     assemblyDirectory = PathUtils
                                         .GetDirectoryFromPath(
-                                            Assembly.GetExecutingAssembly()
-                                                    .CodeBase
+                                            new Uri(Assembly.GetExecutingAssembly()
+                                                    .CodeBase).LocalPath
                                         )
                                         .Replace('/', '\\')
                                         .UntrimEnd('\\');

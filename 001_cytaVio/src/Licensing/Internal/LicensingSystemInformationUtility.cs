@@ -110,7 +110,7 @@ namespace cytaVio.Licensing.Internal
             nint                            lpData,
             ref uint                        lpcbData);
 
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern uint GetSystemFirmwareTable(
             uint        FirmwareTableProviderSignature,
             uint        FirmwareTableID,
@@ -504,6 +504,7 @@ namespace cytaVio.Licensing.Internal
                     }
                 });
 
+            thread.IsBackground = true;
             thread.Start();
 
             const int queryWmiTimeoutMilliseconds = 30000;
@@ -722,8 +723,8 @@ namespace cytaVio.Licensing.Internal
         }
 
         /// <summary>
-        /// The buffer must hold valueDataSize bytes. Strings are read up to the first UTF-16 null,
-        /// so REG_MULTI_SZ is written as hex to keep all of its parts.
+        /// The buffer must hold valueDataSize bytes. Strings are read within it up to the first
+        /// UTF-16 null, so REG_MULTI_SZ is written as hex to keep all of its parts.
         /// </summary>
         private static void ConvertRegistryKeyValueDataToString(
             uint   valueType,
@@ -757,17 +758,17 @@ namespace cytaVio.Licensing.Internal
 
                 case REG_SZ:
                     valueTypeString = "SZ";
-                    valueDataString = Marshal.PtrToStringUni(valueDataBuffer);
+                    valueDataString = Marshal.PtrToStringUni(valueDataBuffer, (int)valueDataSize / 2).Split('\0')[0];
                     break;
 
                 case REG_EXPAND_SZ:
                     valueTypeString = "EXPAND_SZ";
-                    valueDataString = Marshal.PtrToStringUni(valueDataBuffer);
+                    valueDataString = Marshal.PtrToStringUni(valueDataBuffer, (int)valueDataSize / 2).Split('\0')[0];
                     break;
 
                 case REG_LINK:
                     valueTypeString = "LINK";
-                    valueDataString = Marshal.PtrToStringUni(valueDataBuffer);
+                    valueDataString = Marshal.PtrToStringUni(valueDataBuffer, (int)valueDataSize / 2).Split('\0')[0];
                     break;
 
                 case REG_BINARY:
@@ -833,7 +834,7 @@ namespace cytaVio.Licensing.Internal
 
                 if (getSubKeyNameResultCode != 0)
                 {
-                    throw Marshal.GetExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    throw new System.ComponentModel.Win32Exception(getSubKeyNameResultCode);
                 }
 
                 subKeyNameList.Add($"{keyName}\\{subKeyNameStringBuilder.ToString()}");
