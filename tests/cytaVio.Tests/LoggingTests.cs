@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using cytaVio.Logging;
 using cytaVio.Logging.Journals;
+using cytaVio.Logging.Util;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Environment = System.Environment;
@@ -75,9 +76,13 @@ namespace cytaVio.Tests
                 File.WriteAllText(optionsFile, "{ \"DetailLevels\": { \"cytaVio.Tests\": 1 } }");
                 Assert.True(WaitFor(() => Log.Options.GetFineDetailLevel(typeof(LoggingTests).FullName) == 1));
                 debug.LogVerbose("dropped");
+
+                Log.Options.OptionsFileAllowed = false;
+                Assert.Null(Log.Options.GetFineDetailLevel(typeof(LoggingTests).FullName));
             }
             finally
             {
+                Log.Options.OptionsFileAllowed = true;
                 File.Delete(optionsFile);
                 Assert.True(WaitFor(() => Log.Options.OptionsFileStatus == OptionsFileStatus.Absent));
             }
@@ -113,12 +118,12 @@ namespace cytaVio.Tests
         }
 
         [Fact]
-        public void MultiJournalWritesARecordToTheFileTheConsoleAndTheVisualStudioOutput()
+        public void MultiJournalWritesARecordOnlyToTheJournalsThatAcceptIt()
         {
+            var console = new ConsoleJournal();
+            var visualStudio = new VisualStudioOutputWindowJournal();
             Log.Options.Journal = new MultiJournal(
-                Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt"))),
-                new ConsoleJournal(),
-                new VisualStudioOutputWindowJournal());
+                Journal(new FileSystemJournal(Path.Combine(_directory, "Log-{#}.txt"))), console, visualStudio);
             Log.Options.DetailLevels[typeof(LoggingTests).FullName] = DebugLogger.LevelError;
             var error = new StringWriter();
             var trace = new StringWriter();
@@ -129,6 +134,11 @@ namespace cytaVio.Tests
             try
             {
                 Log.Debug(typeof(LoggingTests)).LogError(new { Code = 42 });
+                // Without a debugger attached the console and Visual Studio output journals refuse the record.
+                Assert.Equal("", error.ToString() + trace.ToString());
+
+                console.Write(typeof(LoggingTests).FullName, 1, "Error", "1", new LazyValue<object>(() => new { Code = 42 }));
+                visualStudio.Write(typeof(LoggingTests).FullName, 1, "Error", "1", new LazyValue<object>(() => new { Code = 42 }));
             }
             finally
             {

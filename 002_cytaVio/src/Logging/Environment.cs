@@ -206,8 +206,9 @@ namespace cytaVio.Logging
     /// </summary>
     private static void GetParamsFromKey(ref Dictionary<String, Object> dictionary, String key)
     {
-      var searcher = new ManagementObjectSearcher("select * from " + key);
-      using (var collection = searcher.Get().GetEnumerator())
+      using (var searcher = new ManagementObjectSearcher("select * from " + key))
+      using (var results = searcher.Get())
+      using (var collection = results.GetEnumerator())
       {
         while (collection.MoveNext())
         {
@@ -221,6 +222,7 @@ namespace cytaVio.Logging
           {
             dictionary.Add(prop.Name + " " + _uniqueId, prop.Value);
           }
+          obj.Dispose();
         }
       }
     }

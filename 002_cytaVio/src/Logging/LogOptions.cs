@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -50,7 +51,7 @@ public class LogOptions {
   public const String OptionsEnvironmentVariableName = "CYTAVIO_LOG_OPTIONS";
 
   private ObservedDictionary<String, Int32> _detailLevels;
-  private Dictionary<String, Nullable<Int32>> _idToLevelMemos;
+  private ConcurrentDictionary<String, Nullable<Int32>> _idToLevelMemos;
   private Object _optionsMutex;
   private FileSystemWatcher _optionsFileWatcherEnvironmentVariable;
   private FileSystemWatcher _optionsFileWatcherWorkingDirectory;
@@ -90,6 +91,7 @@ public class LogOptions {
 
           _optionsFileWatcherWorkingDirectory.EnableRaisingEvents = false;
           _optionsFileData = null;
+          OnDetailLevelsOrOptionsFileChanged();
         }
       }
     }
@@ -97,7 +99,8 @@ public class LogOptions {
 
   /// <summary>
   /// Null becomes the empty string. If the new path is rejected, the old path and watching state
-  /// are restored before rethrowing; on success the file is reloaded from the new place.
+  /// are restored before rethrowing; on success the file is reloaded from the new place while
+  /// files are allowed.
   /// </summary>
   public String OptionsFileDirectory {
     get { return _optionsFileWatcherWorkingDirectory.Path; }
@@ -120,7 +123,9 @@ public class LogOptions {
           throw;
         }
 
-        LoadOptionsFromFile();
+        if (_optionsFileAllowed) {
+          LoadOptionsFromFile();
+        }
       }
     }
   }
@@ -136,7 +141,7 @@ public class LogOptions {
 
     _detailLevels = new ObservedDictionary<String, Int32>();
     _detailLevels.Changed += OnDetailLevelsOrOptionsFileChanged;
-    _idToLevelMemos = new Dictionary<String, Nullable<Int32>>();
+    _idToLevelMemos = new ConcurrentDictionary<String, Nullable<Int32>>();
 
     _optionsMutex = new Object();
 
@@ -318,7 +323,7 @@ public class LogOptions {
   private void TryRaiseOptionsFileChanged(String optionsFilePath, OptionsFileStatus status) {
     try {
       if (OptionsFileChanged != null) {
-        OptionsFileChanged(new LogOptionsFileChangedEventArgs(optionsFilePath, status));
+        OptionsFileChanged(new LogOptionsFileChangedEventArgs(optionsFilePath ?? "", status));
       }
     }
     catch {
@@ -327,10 +332,10 @@ public class LogOptions {
 
   /// <summary>
   /// Replaced instead of cleared so readers holding the old dictionary are not disturbed
-  /// mid-lookup.
+  /// mid-lookup, and a level they computed from the old options lands in the old dictionary.
   /// </summary>
   private void OnDetailLevelsOrOptionsFileChanged() {
-    _idToLevelMemos = new Dictionary<String, Nullable<Int32>>();
+    _idToLevelMemos = new ConcurrentDictionary<String, Nullable<Int32>>();
   }
 
   /// <summary>
@@ -351,8 +356,9 @@ public class LogOptions {
   /// </summary>
   internal Nullable<Int32> GetFineDetailLevel(String id) {
     Nullable<Int32> fineDetailLevel;
+    var idToLevelMemos = _idToLevelMemos;
 
-    if (!_idToLevelMemos.TryGetValue(id, out fineDetailLevel)) {
+    if (!idToLevelMemos.TryGetValue(id, out fineDetailLevel)) {
       var level = -1;
       var levelDefined = false;
 
@@ -370,7 +376,7 @@ public class LogOptions {
         new Nullable<Int32>(level) :
         default(Nullable<Int32>);
 
-      _idToLevelMemos[id] = fineDetailLevel;
+      idToLevelMemos[id] = fineDetailLevel;
     }
 
     return fineDetailLevel;

@@ -72,9 +72,8 @@ namespace cytaVio.Common.Misc {
 
 		///<summary>Rounds the DateTime up or down to an even interval.</summary>
 		public static DateTime Round(this DateTime dateTime, TimeSpan unit) {
-			// The +1 pushes exact midpoints upward; with a one-tick unit it gives one tick more
-			// than the input.
-			return new DateTime(((dateTime.Ticks + unit.Ticks / 2 + 1) / unit.Ticks) * unit.Ticks);
+			// Exact midpoints of an even unit round upward.
+			return new DateTime(((dateTime.Ticks + unit.Ticks / 2) / unit.Ticks) * unit.Ticks);
 		}
 
 

@@ -100,7 +100,7 @@ namespace cytaVio.Logging.Journals {
 			// Colour change and restore are not atomic, so concurrent writers can interleave
 			// colours.
 			Console.ForegroundColor = newColor;
-			Console.Error.WriteLine(line);
+			Console.Error.Write(line);
 			//Restore original color.
 			Console.ForegroundColor = oldColor;
 		}

@@ -86,9 +86,11 @@ namespace cytaVio.Logging.Journals {
 		/// Closes the current log file.
 		/// </summary>
 		public override void Dispose() {
-			if (writer != null) {
-				writer.Dispose();
-				writer = null;
+			lock (WriterMutex) {
+				if (writer != null) {
+					writer.Dispose();
+					writer = null;
+				}
 			}
 		}
 

@@ -27,9 +27,9 @@ namespace cytaVio.Logging.Journals {
 		public override void Write(string logId, int level, string type, string threadId, LazyValue<object> data) {
 			for (int i = 0; i < Journals.Count; i++) {
 				Journal j = Journals[i];
-				// Null entries are skipped. Each child applies its own filter and evaluates the
-				// lazy data itself.
-				if (j != null) j.Write(logId, level, type, threadId, data);
+				// Null entries and children whose own filter rejects the record are skipped. Each
+				// child evaluates the lazy data itself.
+				if (j != null && j.WillWriteRecord(logId, level, type)) j.Write(logId, level, type, threadId, data);
 			}
 		}
 	}
