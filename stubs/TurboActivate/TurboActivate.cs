@@ -6,7 +6,7 @@
 //
 // Written from its callers in this project only (TurboActivateWrapper, LicenseManager,
 // LicensingExceptionUtility and the License Management Tool), with only the members they use.
-// The project's own TurboActivateException (001_cytaVio/src/Licensing/Internal/LimeLm/
+// The project's own TurboActivateException (cytaVio/src/Licensing/Internal/LimeLm/
 // TurboActivate/TurboActivateException.cs) is the base of every exception below.
 
 using System;
