@@ -223,11 +223,11 @@ namespace cytaVio.Logging {
                 // StackTrace is null for an exception that was never thrown, and the null is
                 // stored as the value.
                 currentLevel.Add(EventDataKeyErrorStackTrace, currentException.StackTrace);
-                System.Collections.IDictionary d = currentException.Data;
+                System.Collections.IDictionary exceptionData = currentException.Data;
                 // Details is added only when the exception's Data holds entries. The IDictionary
                 // itself is stored, not a copy, so later changes to Data show up in the event.
-                if (d != null && d.Count > 0) {
-                    currentLevel.Add(EventDataKeyErrorDetails, d);
+                if (exceptionData != null && exceptionData.Count > 0) {
+                    currentLevel.Add(EventDataKeyErrorDetails, exceptionData);
                 }
 
                 // The link to the parent is made after the child is filled in. On the first pass

@@ -158,7 +158,7 @@ namespace cytaVio.Logging {
         /// Below the string concatenation in the lambda is not performed when the log is disabled
         /// in the current logging context.
         ///
-        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);"]]>ggg</code>
+        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);]]></code>
         /// </example>
         /// </summary>
         /// <param name="message">The message.</param>
@@ -174,7 +174,7 @@ namespace cytaVio.Logging {
         /// Below the string concatenation in the lambda is not performed when the log is disabled
         /// in the current logging context.
         ///
-        /// <code><![CDATA[LogDetail(LogLevel.MinorDebug, () => "Widget Zapped for XP:" + widget.XP);"]]>ggg</code>
+        /// <code><![CDATA[LogDetail(LogLevel.MinorDebug, () => "Widget Zapped for XP:" + widget.XP);]]></code>
         /// </example>
         /// </summary>
         [DebuggerHidden]
@@ -210,7 +210,7 @@ namespace cytaVio.Logging {
         /// Below the string concatenation in the lambda is not performed when the log is disabled
         /// in the current logging context.
         ///
-        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);"]]>ggg</code>
+        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);]]></code>
         /// </example>
         /// </summary>
         [DebuggerHidden]
@@ -227,7 +227,7 @@ namespace cytaVio.Logging {
         /// Below the string concatenation in the lambda is not performed when the log is disabled
         /// in the current logging context.
         ///
-        /// <code><![CDATA[LogDetail(LogLevel.MinorDebug, () => "Widget Zapped for XP:" + widget.XP);"]]>ggg</code>
+        /// <code><![CDATA[LogDetail(LogLevel.MinorDebug, () => "Widget Zapped for XP:" + widget.XP);]]></code>
         /// </example>
         /// </summary>
         [DebuggerHidden]
@@ -318,7 +318,7 @@ namespace cytaVio.Logging {
         /// Below the string concatenation in the lambda is not performed when the log is disabled
         /// in the current logging context.
         ///
-        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);"]]>ggg</code>
+        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);]]></code>
         /// </example>
         /// </summary>
         [DebuggerHidden]
@@ -344,7 +344,7 @@ namespace cytaVio.Logging {
         /// Below the string concatenation in the lambda is not performed when the log is disabled
         /// in the current logging context.
         ///
-        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);"]]>ggg</code>
+        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);]]></code>
         /// </example>
         /// </summary>
         [DebuggerHidden]
@@ -380,7 +380,7 @@ namespace cytaVio.Logging {
         /// Below the string concatenation in the lambda is not performed when the log is disabled
         /// in the current logging context.
         ///
-        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);"]]>ggg</code>
+        /// <code><![CDATA[Log(() => "Widget Zapped for XP:" + widget.XP);]]></code>
         /// </example>
         /// </summary>
         [DebuggerHidden]
@@ -402,9 +402,9 @@ namespace cytaVio.Logging {
         /// <param name="exception">The exception.</param>
         [DebuggerHidden]
         public void LogException(System.Exception exception) {
-            // The cast to object picks the data overload, so the exception is logged as structured
-            // data and not as a message string.
-            this.simpleLogger.Log(LevelError, TypeException, GetThreadId(), (object) exception);
+            // The exception goes to the data overload, so it is logged as structured data and not
+            // as a message string.
+            this.simpleLogger.Log(LevelError, TypeException, GetThreadId(), exception);
         }
 
         // ********************************************************************
@@ -423,7 +423,7 @@ namespace cytaVio.Logging {
             // The anonymous object gives Fail entries a Message field, unlike the plain-string
             // assert entries.
             this.simpleLogger.Log(
-                LevelFail, TypeFail, GetThreadId(), (object) new { Message = message });
+                LevelFail, TypeFail, GetThreadId(), new { Message = message });
             // Logging comes first, so the entry is written even when the failure action then
             // throws.
             this.AssertionFailureThrowOrBreak(message);
@@ -439,7 +439,7 @@ namespace cytaVio.Logging {
         [DebuggerHidden]
         public void Fail(string message, string details) {
             this.simpleLogger.Log(
-                LevelFail, TypeFail, GetThreadId(), (object) new { Message = message, Details = details });
+                LevelFail, TypeFail, GetThreadId(), new { Message = message, Details = details });
             this.AssertionFailureThrowOrBreak(message);
         }
 
@@ -1117,13 +1117,13 @@ namespace cytaVio.Logging {
                 return;
             }
 
-            object w;
+            object environmentInfo;
             try {
-                w = Environment.QuerySystem();
+                environmentInfo = Environment.QuerySystem();
             } catch (System.Exception e) {
                 this.simpleLogger.Log(
-                    0, TypeEnvironment, GetThreadId(),
-                    (object) new {
+                    LevelEnvironment, TypeEnvironment, GetThreadId(),
+                    new {
                         Message = "Error while gathering environment information.",
                         Source = "InfoLogger.LogEnvironment()",
                         Exception = e
@@ -1131,7 +1131,7 @@ namespace cytaVio.Logging {
                 return;
             }
 
-            this.simpleLogger.Log(0, TypeEnvironment, GetThreadId(), w);
+            this.simpleLogger.Log(LevelEnvironment, TypeEnvironment, GetThreadId(), environmentInfo);
         }
 
         // ********************************************************************

@@ -109,23 +109,12 @@ namespace cytaVio.Logging
 
           var statistics = Try.This(() => nic.GetIPv4Statistics());
 
-          var incomingPacketsDiscarded = Try.This(() => statistics.IncomingPacketsDiscarded);
-          nicStatus.IncomingPacketsDiscardedIP4 = incomingPacketsDiscarded;
-
-          var incomingPacketsWithErrors = Try.This(() => statistics.IncomingPacketsWithErrors);
-          nicStatus.IncomingPacketsWithErrorsIP4 = incomingPacketsWithErrors;
-
-          var outgoingPacketsDiscarded = Try.This(() => statistics.OutgoingPacketsDiscarded);
-          nicStatus.OutgoingPacketsDiscardedIP4 = outgoingPacketsDiscarded;
-
-          var outgoingPacketsWithErrors = Try.This(() => statistics.OutgoingPacketsWithErrors);
-          nicStatus.OutgoingPacketsWithErrorsIP4 = outgoingPacketsWithErrors;
-
-          var bytesReceived = Try.This(() => statistics.BytesReceived);
-          nicStatus.BytesReceivedIP4 = bytesReceived;
-
-          var bytesSent = Try.This(() => statistics.BytesSent);
-          nicStatus.BytesSentIP4 = bytesSent;
+          nicStatus.IncomingPacketsDiscardedIP4 = Try.This(() => statistics.IncomingPacketsDiscarded);
+          nicStatus.IncomingPacketsWithErrorsIP4 = Try.This(() => statistics.IncomingPacketsWithErrors);
+          nicStatus.OutgoingPacketsDiscardedIP4 = Try.This(() => statistics.OutgoingPacketsDiscarded);
+          nicStatus.OutgoingPacketsWithErrorsIP4 = Try.This(() => statistics.OutgoingPacketsWithErrors);
+          nicStatus.BytesReceivedIP4 = Try.This(() => statistics.BytesReceived);
+          nicStatus.BytesSentIP4 = Try.This(() => statistics.BytesSent);
 
           var connectionAttributes = Try.This(() => WLanApi.GetConnectionAttributes(nicIdAsGuid));
 
@@ -208,11 +197,11 @@ namespace cytaVio.Logging
     {
       using (var searcher = new ManagementObjectSearcher("select * from " + key))
       using (var results = searcher.Get())
-      using (var collection = results.GetEnumerator())
+      using (var enumerator = results.GetEnumerator())
       {
-        while (collection.MoveNext())
+        while (enumerator.MoveNext())
         {
-          var obj = (ManagementObject)collection.Current;
+          var obj = (ManagementObject)enumerator.Current;
           // Bumped before the properties are added so each instance, across all WMI classes
           // queried, gets its own suffix; without it a second instance would throw on duplicate
           // keys.

@@ -105,7 +105,7 @@ namespace cytaVio.Logging
     /// Raised from the file watcher thread, after levels have been reloaded.
     /// </summary>
     private static void OnOptionsFileChanged(LogOptionsFileChangedEventArgs eventArgs) {
-      Log.rootLogger.Log(0, "LogOptions", RootLoggerId, "Options File Changed (file path:\"{0}\", status:{1})", eventArgs.FilePath, (Object)eventArgs.Status);
+      Log.rootLogger.Log(0, "LogOptions", RootLoggerId, "Options File Changed (file path:\"{0}\", status:{1})", eventArgs.FilePath, eventArgs.Status);
     }
   }
 }

@@ -223,12 +223,12 @@ public class LogOptions {
     try {
       lock (_optionsMutex) {
         String newOptionsFilePath = null;
-        OptionsFileFormat newOptionsFileJson = null;
+        OptionsFileFormat newOptionsFileData = null;
 
         if (_optionsFileWatcherEnvironmentVariable != null) {
           try {
             newOptionsFilePath = Path.Combine(_optionsFileWatcherEnvironmentVariable.Path, _optionsFileWatcherEnvironmentVariable.Filter);
-            newOptionsFileStatus = TryLoadOptionsFromFile(newOptionsFilePath, out newOptionsFileJson);
+            newOptionsFileStatus = TryLoadOptionsFromFile(newOptionsFilePath, out newOptionsFileData);
           } catch {
             newOptionsFileStatus = OptionsFileStatus.UnknownError;
           }
@@ -238,7 +238,7 @@ public class LogOptions {
         // falls back to the local one.
         if (newOptionsFileStatus != OptionsFileStatus.Present) {
           newOptionsFilePath = Path.Combine(_optionsFileWatcherWorkingDirectory.Path, _optionsFileWatcherWorkingDirectory.Filter);
-          newOptionsFileStatus = TryLoadOptionsFromFile(newOptionsFilePath, out newOptionsFileJson);
+          newOptionsFileStatus = TryLoadOptionsFromFile(newOptionsFilePath, out newOptionsFileData);
         }
 
         switch (newOptionsFileStatus) {
@@ -250,7 +250,7 @@ public class LogOptions {
 
           case OptionsFileStatus.Present:
             OptionsFilePath = newOptionsFilePath;
-            _optionsFileData = newOptionsFileJson;
+            _optionsFileData = newOptionsFileData;
             OnDetailLevelsOrOptionsFileChanged();
             break;
 

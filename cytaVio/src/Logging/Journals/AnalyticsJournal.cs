@@ -40,14 +40,14 @@ namespace cytaVio.Logging.Journals {
 
 			// The data is evaluated before the lock so a slow or throwing delegate never holds
 			// WriterMutex.
-			bool isErrorOccurA = false;
-			object data1;
+			bool didEvaluationFail = false;
+			object dataValue;
 			try {
-				data1 = data.Value;
+				dataValue = data.Value;
 			}
 			catch (Exception ex) {
-				isErrorOccurA = true;
-				data1 = ex;
+				didEvaluationFail = true;
+				dataValue = ex;
 			}
 
 			lock (WriterMutex) { //Because we need to guarantee that data is logged consecutively even if it is on multiple threads.
@@ -56,7 +56,7 @@ namespace cytaVio.Logging.Journals {
 					// A failed evaluation is written as a synthetic ErrorOccurred event that keeps
 					// the original id, level, type and thread as tags, rather than as a raw
 					// exception.
-					if (isErrorOccurA) {
+					if (didEvaluationFail) {
 						var timestamp = Log.InternalClock.UtcNow;
 						var newData = new Dictionary<string, object>();
 						newData.Add("_Timestamp", timestamp);
@@ -70,11 +70,11 @@ namespace cytaVio.Logging.Journals {
 							{ "OriginalLogType", type },
 							{ "OriginalLogThreadId", threadId },
 						};
-						AnalyticsLogger.AddErrorOccurredEventDataToDictionary(newData, "EventDataEvaluationFailure", "Failed to evaluate analytics event data while trying to write analytics event to disk.", "cytaVio.Logging.Journals.AnalyticsJournal", data1 as Exception, tagsToAdd, null);
+						AnalyticsLogger.AddErrorOccurredEventDataToDictionary(newData, "EventDataEvaluationFailure", "Failed to evaluate analytics event data while trying to write analytics event to disk.", "cytaVio.Logging.Journals.AnalyticsJournal", dataValue as Exception, tagsToAdd, null);
 
 						WriteFormattedData(dest, newData);
 					} else {
-						WriteFormattedData(dest, data1);
+						WriteFormattedData(dest, dataValue);
 					}
 					// Each record ends with CRLF and is flushed at once, so the file holds one
 					// record per line even if the process dies.

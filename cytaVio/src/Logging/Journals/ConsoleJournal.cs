@@ -37,12 +37,12 @@ namespace cytaVio.Logging.Journals {
 
 		public override void Write(string logId, int detailLevel, string recordType, string threadId, LazyValue<object> data) {
 			DateTime timestamp = Log.InternalClock.UtcNow;
-			object data1;
+			object dataValue;
 			try {
-				data1 = data.Value;
+				dataValue = data.Value;
 			}
 			catch (Exception ex) {
-				data1 = ex;
+				dataValue = ex;
 			}
 			//Careful not to lock around the write, or you risk deadlocking(Because of the requirement to lock the console).
 			String line;
@@ -63,7 +63,7 @@ namespace cytaVio.Logging.Journals {
 				WriteFormattedLogId(writer, logId);
 				writer.Write('\t');
 
-				WriteFormattedData(writer, data1);
+				WriteFormattedData(writer, dataValue);
 
 				// Lines over 4096 characters are cut to 4081 and end with "...truncated...", 4096
 				// characters before the CRLF.

@@ -15,7 +15,7 @@ namespace cytaVio.Logging.Journals {
 		bool isRollingEnabled;
 
 		DateTime fileCreated;
-		private DateTime filecreatedDay;
+		private DateTime fileCreatedDay;
 		string filename;
 		StreamWriter writer;
 
@@ -50,13 +50,13 @@ namespace cytaVio.Logging.Journals {
 			// The timestamp is taken before the data is evaluated and before waiting on the lock,
 			// so it records when Write was called.
 			DateTime timestamp = Log.InternalClock.UtcNow;
-			object data1;
+			object dataValue;
 			try {
-				data1 = data
+				dataValue = data
 					.Value;
 			}
 			catch (Exception error) {
-				data1 = error;
+				dataValue = error;
 			}
 
 			lock (WriterMutex) { //Because we need to guarantee that data is logged consecutively even if it is on multiple threads.
@@ -74,7 +74,7 @@ namespace cytaVio.Logging.Journals {
 					WriteFormattedLogId(dest, logId);
 
 					dest.Write('\t');
-					WriteFormattedData(dest, data1);
+					WriteFormattedData(dest, dataValue);
 
 					dest.Write("\r\n");
 					dest.Flush();
@@ -110,7 +110,7 @@ namespace cytaVio.Logging.Journals {
 			else if (isRollingEnabled) {
 				// Rolling compares local now with the floored creation day, so a file opened at
 				// 23:50 rolls at the next midnight, not 24 hours later.
-				needNew = (Log.InternalClock.Now - filecreatedDay >= LogRollingUnit);
+				needNew = (Log.InternalClock.Now - fileCreatedDay >= LogRollingUnit);
 			}
 
 			if (needNew) OpenFile();
@@ -164,7 +164,7 @@ namespace cytaVio.Logging.Journals {
 				FileStream fs = File.Open(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
 				writer = new StreamWriter(fs, System.Text.Encoding.UTF8);
 				fileCreated = Log.InternalClock.Now;
-				filecreatedDay = fileCreated.Floor( LogRollingUnit);
+				fileCreatedDay = fileCreated.Floor( LogRollingUnit);
 			}
 			catch (Exception) {
 				// On failure writer stays null, so GetWriterForNewRecord returns null and callers

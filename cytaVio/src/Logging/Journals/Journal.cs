@@ -100,8 +100,7 @@ namespace cytaVio.Logging.Journals {
 			// JSON serialization.
 			IConvertible convertible = data as IConvertible;
 			if (convertible != null) {
-				string str1 = convertible.ToString();
-				destination.Write(str1);
+				destination.Write(convertible.ToString());
 				return;
 			}
 

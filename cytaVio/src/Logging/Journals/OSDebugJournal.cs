@@ -37,12 +37,12 @@ namespace cytaVio.Logging.Journals {
 		}
 
 		public override void Write(string logId, int detailLevel, string recordType, string threadId, LazyValue<object> data) {
-			object data1;
+			object dataValue;
 			try {
-				data1 = data.Value;
+				dataValue = data.Value;
 			}
 			catch (Exception ex) {
-				data1 = ex;
+				dataValue = ex;
 			}
 
 			// The buffer is shared by every call, so the whole build-and-send sequence is
@@ -58,7 +58,7 @@ namespace cytaVio.Logging.Journals {
 				writer.Write('\t');
 				WriteFormattedLogId(writer, logId);
 				writer.Write('\t');
-				WriteFormattedData(writer, data1);
+				WriteFormattedData(writer, dataValue);
 				writer.Flush();
 
 				// Truncation can split a record mid-character-sequence; no marker is added.

@@ -32,12 +32,12 @@ namespace cytaVio.Logging.Journals {
 
 		public override void Write(string logId, int detailLevel, string recordType, string threadId, LazyValue<object> data) {
 			DateTime timestamp = Log.InternalClock.UtcNow;
-			object data1;
+			object dataValue;
 			try {
-				data1 = data.Value;
+				dataValue = data.Value;
 			}
 			catch (Exception ex) {
-				data1 = ex;
+				dataValue = ex;
 			}
 
 			string line;
@@ -58,7 +58,7 @@ namespace cytaVio.Logging.Journals {
 				WriteFormattedLogId(writer, logId);
 				writer.Write('\t');
 
-				WriteFormattedData(writer, data1);
+				WriteFormattedData(writer, dataValue);
 
 				// Same truncation as the console: 4081 characters plus the 15-character marker.
 				if (buffer.Length > 4096) {
