@@ -134,7 +134,7 @@ namespace cytaVio.LicenseManagementTool.ConsoleCommands
                 default:
                     throw new Exception(
                         $"Unrecognized license activation state {licenseActivationState:G}"
-                            + $" {(int)licenseActivationState:D}.  Cannot ensure license is activate"
+                            + $" {licenseActivationState:D}.  Cannot ensure license is activate"
                             + " and up-to-date.");
             }
 
@@ -705,13 +705,13 @@ namespace cytaVio.LicenseManagementTool.ConsoleCommands
         private void HandleActivatedFallbackLicenseActivationState(LicenseManagerTaskWrapper licenseManager)
         {
             LicensingSystemInformationUtility.QueryWindowsWmiUnitBiosAndBaseBoardInfo(
-                out var x86BuildType,
-                out var hostPlatformName,
-                out var platformGuid,
-                out var hostName,
+                out var biosName,
                 out var biosSerialNumber,
+                out var biosSmbiosBiosVersion,
+                out var biosManufacturer,
+                out var biosVersion,
                 out var biosSystemModelName,
-                out var biosSystemVersionName);
+                out var baseBoardManufacturer);
 
             if (biosSystemModelName == "zS")
             {
@@ -1089,7 +1089,7 @@ namespace cytaVio.LicenseManagementTool.ConsoleCommands
                 return null;
             }
 
-            var activationDataFileName
+            var fileName
                 = Path.GetFileName(filePath);
 
             var backupDirectoryPath
@@ -1097,12 +1097,12 @@ namespace cytaVio.LicenseManagementTool.ConsoleCommands
 
             string backupFilePath = null;
 
-            var backupPossible = false;
+            var backupSucceeded = false;
 
             for (int backupTryCount = 1; backupTryCount <= MaxBackupTries; backupTryCount++)
             {
                 var backupFileName =
-                    $"norleRio_{fileTypeIdentifier}_{activationDataFileName}_{Path.GetRandomFileName()}";
+                    $"norleRio_{fileTypeIdentifier}_{fileName}_{Path.GetRandomFileName()}";
 
                 backupFilePath = Path.Combine(backupDirectoryPath, backupFileName);
 
@@ -1141,12 +1141,12 @@ namespace cytaVio.LicenseManagementTool.ConsoleCommands
                     backupFileStream.Flush(flushToDisk: true);
                 }
 
-                backupPossible = true;
+                backupSucceeded = true;
 
                 break;
             }
 
-            if (!backupPossible)
+            if (!backupSucceeded)
             {
                 Debug.LogError("Failed to create {0} file backup after maximum number of attempts.", fileTypeDescription);
                 throw new Exception(String.Format("Failed to create {0} file backup after maximum number of attempts.", fileTypeDescription));

@@ -15,7 +15,7 @@ namespace cytaVio.Common.Win32 {
     internal static class LibraryHelper {
         #region Methods
 
-        #region Blob
+        #region LoadLibrary
 
         /// <summary>
         /// Attempts to find a dynamic library or plugin using the

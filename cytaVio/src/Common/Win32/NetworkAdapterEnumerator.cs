@@ -107,7 +107,7 @@ namespace cytaVio.Common.Win32 {
                     // PhysicalAddress.None.
                     if (currentAdapterData.PhysicalAddressLength > 0) {
                         physicalAddress
-                            = CreatePhsyicalAddressFromByteArrayAndLength(
+                            = CreatePhysicalAddressFromByteArrayAndLength(
                                 currentAdapterData.PhysicalAddress,
                                 currentAdapterData.PhysicalAddressLength
                             );
@@ -140,7 +140,7 @@ namespace cytaVio.Common.Win32 {
         /// physicalAddressLength bytes form the address, so a six-byte Ethernet address yields a
         /// six-byte PhysicalAddress.
         /// </summary>
-        private static PhysicalAddress CreatePhsyicalAddressFromByteArrayAndLength(
+        private static PhysicalAddress CreatePhysicalAddressFromByteArrayAndLength(
             byte[] physicalAddressByteArray,
             uint physicalAddressLength
         ) {

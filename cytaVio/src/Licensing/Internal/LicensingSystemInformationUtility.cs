@@ -48,7 +48,7 @@ namespace cytaVio.Licensing.Internal
 
         //! Maximum number of times to query the registry for sub keys, values, etc.
         //! Used to avoid infinite loops in the code.
-        private const int MAX_REGISTRY_QUERY_INTERATIONS = 16384;
+        private const int MAX_REGISTRY_QUERY_ITERATIONS = 16384;
 
         // Delegate signature for unmanaged function pointer to log message.
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -408,7 +408,7 @@ namespace cytaVio.Licensing.Internal
                 catch (Exception ex)
                 {
                     Debug.LogError(
-                        (object)new
+                        new
                         {
                             Message = $"Failed to log message from native code (original level = {level}, original message = \"{message}\")",
                             Exception = ex
@@ -482,18 +482,16 @@ namespace cytaVio.Licensing.Internal
                     {
                         lock (resultMutex)
                         {
-                            // Each size argument is KEY_WOW64_32KEY, 0x0200 = 512, which equals
-                            // NATIVE_STRING_BUFFER_SIZE. The buffer capacity and this value must
-                            // stay equal.
+                            // Each size argument is the capacity of the buffer before it.
                             resultCode = zslicQueryWmiUnitBiosAndBaseBoardInfo(
                                 EmitLogMessageFromNative,
-                                biosNameBuffer, KEY_WOW64_32KEY,
-                                biosSerialNumberBuffer,  KEY_WOW64_32KEY,
-                                biosSmbiosBiosVersionBuffer,  KEY_WOW64_32KEY,
-                                biosManufacturerBuffer,  KEY_WOW64_32KEY,
-                                biosVersionBuffer,  KEY_WOW64_32KEY,
-                                baseBoardProductBuffer,  KEY_WOW64_32KEY,
-                                baseBoardManufacturerBuffer,  KEY_WOW64_32KEY);
+                                biosNameBuffer, NATIVE_STRING_BUFFER_SIZE,
+                                biosSerialNumberBuffer, NATIVE_STRING_BUFFER_SIZE,
+                                biosSmbiosBiosVersionBuffer, NATIVE_STRING_BUFFER_SIZE,
+                                biosManufacturerBuffer, NATIVE_STRING_BUFFER_SIZE,
+                                biosVersionBuffer, NATIVE_STRING_BUFFER_SIZE,
+                                baseBoardProductBuffer, NATIVE_STRING_BUFFER_SIZE,
+                                baseBoardManufacturerBuffer, NATIVE_STRING_BUFFER_SIZE);
                         }
                     }
                     catch (Exception ex)
@@ -626,7 +624,7 @@ namespace cytaVio.Licensing.Internal
 
             // Loop until all values for the registry key are enumerated (break out of loop must occur when getting values fails).
             var isValueEnumerationComplete = false;
-            for (uint valueIndex = 0; valueIndex < MAX_REGISTRY_QUERY_INTERATIONS; ++valueIndex)
+            for (uint valueIndex = 0; valueIndex < MAX_REGISTRY_QUERY_ITERATIONS; ++valueIndex)
             {
                 // Resets the name buffer between indexes so a shorter name cannot keep characters
                 // from a longer earlier one.
@@ -635,7 +633,7 @@ namespace cytaVio.Licensing.Internal
 
                 // Length in characters for the value name, again 512, matching the buffer
                 // capacity. It is reset before every call because the API overwrites it.
-                var valueNameLength = KEY_WOW64_32KEY;
+                uint valueNameLength = NATIVE_STRING_BUFFER_SIZE;
 
                 // First determine the size of the data to be retrieved for the registry key value.
                 uint valueType;
@@ -673,7 +671,7 @@ namespace cytaVio.Licensing.Internal
                     valueNameStringBuilder.EnsureCapacity(NATIVE_STRING_BUFFER_SIZE);
 
                     // The size written by the first call must be restored before the second call.
-                    valueNameLength = KEY_WOW64_32KEY;
+                    valueNameLength = NATIVE_STRING_BUFFER_SIZE;
                     var getValueResultCode = RegEnumValue(
                         keyHandle,
                         valueIndex,
@@ -716,7 +714,7 @@ namespace cytaVio.Licensing.Internal
 
             if (!isValueEnumerationComplete)
             {
-                // Reached only when MAX_REGISTRY_QUERY_INTERATIONS values were read without
+                // Reached only when MAX_REGISTRY_QUERY_ITERATIONS values were read without
                 // reaching ERROR_NO_MORE_ITEMS.
                 Debug.LogError("Failed to enumerate all values for registry key \"{0}\"", keyName);
             }
@@ -807,19 +805,19 @@ namespace cytaVio.Licensing.Internal
 
             // Loop until all sub keys for the registry key are enumerated (break out of loop must occur when getting sub key name fails).
             var isSubKeyEnumerationComplete = false;
-            for (uint subKeyIndex = 0; subKeyIndex < MAX_REGISTRY_QUERY_INTERATIONS; ++subKeyIndex)
+            for (uint subKeyIndex = 0; subKeyIndex < MAX_REGISTRY_QUERY_ITERATIONS; ++subKeyIndex)
             {
                 subKeyNameStringBuilder.Length = 0;
                 subKeyNameStringBuilder.EnsureCapacity(NATIVE_STRING_BUFFER_SIZE);
 
                 // Name length in characters, 512, equal to the buffer capacity. It is reset each
                 // time because the API overwrites it with the actual length.
-                var collapseLength = KEY_WOW64_32KEY;
+                uint subKeyNameLength = NATIVE_STRING_BUFFER_SIZE;
                 var getSubKeyNameResultCode = RegEnumKeyEx(
                     keyHandle,
                     subKeyIndex,
                     subKeyNameStringBuilder,
-                    ref collapseLength,
+                    ref subKeyNameLength,
                     IntPtr.Zero,
                     IntPtr.Zero,
                     IntPtr.Zero,

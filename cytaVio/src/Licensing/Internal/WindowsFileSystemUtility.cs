@@ -71,7 +71,7 @@ namespace cytaVio.Licensing.Internal
         */
         public static void SetEveryoneFullControlPermissionsOnFileOrDirectory(string fileOrDirectoryPath)
         {
-            ZslicSetEveryoneFullControllPermissionsWrapperOnFileOrDirectoryWrapper(fileOrDirectoryPath);
+            ZslicSetEveryoneFullControllPermissionsOnFileOrDirectoryWrapper(fileOrDirectoryPath);
         }
 
         //! \brief Wrapper to create directory with full file access and "erveryone" permission access rules.
@@ -126,7 +126,7 @@ namespace cytaVio.Licensing.Internal
                 catch(Exception ex)
                 {
                     Debug.LogError(
-                        (object)new
+                        new
                         {
                             Message = $"Failed to log message from native code (original level = {level}, original message = \"{message}\")",
                             Exception = ex
@@ -172,14 +172,14 @@ namespace cytaVio.Licensing.Internal
 
             // Native non-zero means the directory existed. It is converted to a bool only after
             // the HRESULT check passes, so on failure the out value is never assigned.
-            uint zlicDidDirectoryAlreadyExist = 0;
+            uint zslicDidDirectoryAlreadyExist = 0;
             try
             {
                 zslicResult =
                     zslicCreateDirectoryWithEveryoneFullControllPermissions(
                         EmitLogMessageFromNative,
                         directoryPath,
-                        out zlicDidDirectoryAlreadyExist);
+                        out zslicDidDirectoryAlreadyExist);
             }
             catch (Exception ex)
             {
@@ -192,11 +192,11 @@ namespace cytaVio.Licensing.Internal
                 zslicResult,
                 $"Failed to create directory with \"everyone\" full-control permissions via native Windows API (directory path = \"{directoryPath}\")");
 
-            didDirectoryAlreadyExist = (zlicDidDirectoryAlreadyExist != 0);
+            didDirectoryAlreadyExist = (zslicDidDirectoryAlreadyExist != 0);
         }
 
         //! \brief Wrapper function to set "erveryone" permission access rules on file or directory.
-        private static void ZslicSetEveryoneFullControllPermissionsWrapperOnFileOrDirectoryWrapper(string fileOrDirectoryPath)
+        private static void ZslicSetEveryoneFullControllPermissionsOnFileOrDirectoryWrapper(string fileOrDirectoryPath)
         {
             int zslicResult = -1;
             try
